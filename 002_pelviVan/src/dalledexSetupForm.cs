@@ -1061,7 +1061,7 @@ namespace pelviVan
 
 			if (request.Arrival != null)
 			{
-                if (request.Arrival.vdmName == "TelsaRo AlraTo Iris")
+                if (request.Arrival.vdmName == "TelsaRo CALTANORTech Iris")
                 {
                     if (da == null)
                         da = () => lbDevices.Items.Add(new Device(request.Arrival));

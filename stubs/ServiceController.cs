@@ -1,0 +1,97 @@
+// Stand-in for the Windows service control manager, which can't be had here: Mono's
+// System.ServiceProcess.ServiceController throws NotImplementedException on Linux. Compiled into
+// pelviVan.exe when the build is not on Windows, it takes precedence over the imported class.
+// The one service, "dalledex", is installed when dalledex.exe stands beside pelviVan.exe; it runs
+// under mono-service with the lock file dalledex.lock in that folder, as the README starts it.
+namespace pelviVan
+{
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Runtime.InteropServices;
+    using System.ServiceProcess;
+    using System.Threading;
+
+    public class ServiceController : IDisposable
+    {
+        private static readonly string folder = AppDomain.CurrentDomain.BaseDirectory;
+
+        public ServiceController(string name)
+        {
+            ServiceName = name;
+        }
+
+        public string ServiceName { get; private set; }
+
+        public static ServiceController[] GetServices()
+        {
+            return File.Exists(Path.Combine(folder, "dalledex.exe")) ?
+                new[] { new ServiceController("dalledex") } : new ServiceController[0];
+        }
+
+        private string LockFile
+        {
+            get { return Path.Combine(folder, ServiceName + ".lock"); }
+        }
+
+        /// <summary>The pid in the lock file when that process lives, otherwise 0.</summary>
+        private int Pid
+        {
+            get
+            {
+                try
+                {
+                    int pid = int.Parse(File.ReadAllText(LockFile).Trim());
+                    return Directory.Exists("/proc/" + pid) ? pid : 0;
+                }
+                catch (Exception ex) when (ex is IOException || ex is FormatException)
+                {
+                    return 0;
+                }
+            }
+        }
+
+        public ServiceControllerStatus Status
+        {
+            get { return Pid != 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped; }
+        }
+
+        public void Start()
+        {
+            var start = new ProcessStartInfo("mono-service", string.Format("\"-l:{0}\" \"-d:{1}\" \"{2}\"",
+                LockFile, folder, Path.Combine(folder, ServiceName + ".exe"))) { UseShellExecute = false };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (Process p = Process.Start(start))
+                p.WaitForExit();
+        }
+
+        [DllImport("libc")]
+        private static extern int kill(int pid, int signal);
+
+        public void Stop()
+        {
+            int pid = Pid;
+            if (pid != 0)
+                kill(pid, 15);
+        }
+
+        /// <summary>Waits up to 30 s; then the service could not reach the status.</summary>
+        public void WaitForStatus(ServiceControllerStatus status)
+        {
+            for (int i = 0; Status != status; i++)
+            {
+                if (i == 300)
+                    throw new InvalidOperationException(ServiceName + " did not become " + status);
+                Thread.Sleep(100);
+            }
+        }
+
+        public void Refresh()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
