@@ -48,6 +48,8 @@ namespace dalledex
         {
             Logger.WriteEntry("{0}: {1} starting, Device Manager ports {2}..{3}", DateTime.Now,
                 this.ServiceName, Settings.FirstPort, Settings.LastPort);
+            Logger.WriteEntry(1, "{0}: DevicePort {1}, VideoPort {2}, CapturePort {3}, LogLevel {4}", DateTime.Now,
+                Settings.DevicePort, Settings.VideoPort, Settings.CapturePort, Settings.LogLevel);
             this.components = new Container();
             this.iris = new CaltanorIris(this.components);
             this.running = true;
