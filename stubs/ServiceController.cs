@@ -8,6 +8,7 @@ namespace pelviVan
     using System;
     using System.Diagnostics;
     using System.IO;
+    using System.Linq;
     using System.Runtime.InteropServices;
     using System.ServiceProcess;
     using System.Threading;
@@ -34,7 +35,7 @@ namespace pelviVan
             get { return Path.Combine(folder, ServiceName + ".lock"); }
         }
 
-        /// <summary>The pid in the lock file when that process lives, otherwise 0.</summary>
+        /// <summary>The pid in the lock file when that process lives and runs this service, otherwise 0.</summary>
         private int Pid
         {
             get
@@ -42,7 +43,7 @@ namespace pelviVan
                 try
                 {
                     int pid = int.Parse(File.ReadAllText(LockFile).Trim());
-                    return Directory.Exists("/proc/" + pid) ? pid : 0;
+                    return File.ReadAllText("/proc/" + pid + "/cmdline").Contains(ServiceName + ".exe") ? pid : 0;
                 }
                 catch (Exception ex) when (ex is IOException || ex is FormatException)
                 {
@@ -51,13 +52,33 @@ namespace pelviVan
             }
         }
 
+        /// <summary>
+        /// Running once mono-service catches SIGTERM, which it starts to do when the service has
+        /// started; a SIGTERM before that would end it without OnStop.
+        /// </summary>
         public ServiceControllerStatus Status
         {
-            get { return Pid != 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped; }
+            get
+            {
+                try
+                {
+                    string caught = File.ReadAllLines("/proc/" + Pid + "/status")
+                        .First(line => line.StartsWith("SigCgt:")).Substring(7).Trim();
+                    return (Convert.ToUInt64(caught, 16) & (1UL << 14)) != 0 ?
+                        ServiceControllerStatus.Running : ServiceControllerStatus.StartPending;
+                }
+                catch (IOException)
+                {
+                    return ServiceControllerStatus.Stopped;
+                }
+            }
         }
 
+        /// <summary>Runs mono-service, which refuses to start while a lock file is left over.</summary>
         public void Start()
         {
+            if (Pid == 0)
+                File.Delete(LockFile);
             var start = new ProcessStartInfo("mono-service", string.Format("\"-l:{0}\" \"-d:{1}\" \"{2}\"",
                 LockFile, folder, Path.Combine(folder, ServiceName + ".exe"))) { UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";

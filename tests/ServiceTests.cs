@@ -60,7 +60,7 @@ namespace Tests
             {
                 using (new RunningService())
                 {
-                    using (var vdm = new FragmentClient(listener.AcceptTcpClient()))
+                    using (var vdm = new FragmentClient(Wait.Accept(listener)))
                     {
                         XElement connect = vdm.Next("Connect");
                         Assert.Equal("1.0.0.0", (string)connect.Attribute("version"));
@@ -70,7 +70,7 @@ namespace Tests
                         Assert.Equal(request.requestId.ToString(), (string)response.Attribute("requestId"));
                         Assert.Equal("Success", (string)response.Element("Return").Attribute("value"));
                     }
-                    using (var again = new FragmentClient(listener.AcceptTcpClient()))
+                    using (var again = new FragmentClient(Wait.Accept(listener)))
                         again.Next("Connect");
                 }
             }

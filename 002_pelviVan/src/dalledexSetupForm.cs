@@ -845,15 +845,18 @@ namespace pelviVan
 
         /// <summary>
         /// Tries each port in turn and returns only on a connection or a failure. Refused ports are
-        /// skipped, so with no listener this keeps cycling. NotSocket and a null client, which
-        /// CloseClient on another thread can cause, both return null so the outer loop re-checks
-        /// IsRunning.
+        /// skipped, so with no listener this keeps cycling until Disconnect clears IsRunning, which
+        /// may come before this client was made. NotSocket, Interrupted, a disposed client and a
+        /// null client, which CloseClient on another thread can cause, all return null so the
+        /// outer loop re-checks IsRunning.
         /// </summary>
         public Stream RunConnect()
         {
             DeviceChange connected = null;
             foreach (int port in Ports)
             {
+                if (IsRunning == 0)
+                    return null;
                 try
                 {
                     client.Connect("localhost", port);
@@ -866,12 +869,17 @@ namespace pelviVan
                 { 
                     if (ex.SocketErrorCode != SocketError.ConnectionRefused)
                     {
-                        if (ex.SocketErrorCode == SocketError.NotSocket)
+                        if (ex.SocketErrorCode == SocketError.NotSocket ||
+                            ex.SocketErrorCode == SocketError.Interrupted)
                             return null;
                         throw;
                     }
                 }
                 catch (NullReferenceException)
+                {
+                    return null;
+                }
+                catch (ObjectDisposedException)
                 {
                     return null;
                 }
