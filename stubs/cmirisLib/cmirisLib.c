@@ -84,14 +84,25 @@ static int passed(const struct timespec *ts) {
     return now.tv_sec > ts->tv_sec || (now.tv_sec == ts->tv_sec && now.tv_nsec >= ts->tv_nsec);
 }
 
-/* Waits on the condition up to 100 ms, never past the deadline (timeout < 0: no deadline). */
-static void wait_step(CMIRIS *h, const struct timespec *end, int timeout) {
-    struct timespec step;
-    deadline_after(&step, 100);
-    if (timeout >= 0 && (step.tv_sec > end->tv_sec ||
-                         (step.tv_sec == end->tv_sec && step.tv_nsec > end->tv_nsec)))
-        step = *end;
-    pthread_cond_timedwait(&h->cv, &h->mu, &step);
+/* Calls take (under the lock) until it gives an event (0), the read is cancelled (-2) or the
+ * timeout in ms passes (-1; timeout < 0: no timeout), waking at least every 100 ms. */
+static int read_until(CMIRIS *h, int *cancel, int (*take)(CMIRIS *, void *), void *e, int timeout) {
+    struct timespec end, step;
+    int rc;
+    deadline_after(&end, timeout < 0 ? 0 : timeout);
+    pthread_mutex_lock(&h->mu);
+    for (;;) {
+        if (*cancel) { *cancel = 0; rc = -2; break; }
+        if (take(h, e)) { rc = 0; break; }
+        if (timeout >= 0 && passed(&end)) { rc = -1; break; }
+        deadline_after(&step, 100);
+        if (timeout >= 0 && (step.tv_sec > end.tv_sec ||
+                             (step.tv_sec == end.tv_sec && step.tv_nsec > end.tv_nsec)))
+            step = end;
+        pthread_cond_timedwait(&h->cv, &h->mu, &step);
+    }
+    pthread_mutex_unlock(&h->mu);
+    return rc;
 }
 
 /* Whether a camera is plugged now; fills serial from the device file. */
@@ -207,32 +218,25 @@ void caltanor_destroyCMIris(CMIRIS *h) {
     free(h);
 }
 
+/* A DM event when the plugging differs from what was last reported. */
+static int take_dm_event(CMIRIS *h, void *out) {
+    CALTANOR_DM_EVENT *e = out;
+    char serial[32];
+    int now = plugged(serial);
+    if (now == h->reported) return 0;
+    h->reported = now;
+    if (now) memcpy(h->serial, serial, sizeof serial);
+    memset(e, 0, sizeof *e);
+    e->event = now ? DEVICE_ARRIVAL : DEVICE_REMOVAL;
+    strcpy(e->model, "BMT-20");
+    strcpy(e->hardwareRev, "1.2.0.0");
+    strcpy(e->firmwareRev, "2.0.3.0");
+    memcpy(e->serialNumber, h->serial, sizeof h->serial);
+    return 1;
+}
+
 int caltanor_readDMEvent(CMIRIS *h, CALTANOR_DM_EVENT *e, int timeout) {
-    struct timespec end;
-    int rc = -1;
-    deadline_after(&end, timeout < 0 ? 0 : timeout);
-    pthread_mutex_lock(&h->mu);
-    for (;;) {
-        char serial[32];
-        int now = plugged(serial);
-        if (h->dmCancel) { h->dmCancel = 0; rc = -2; break; }
-        if (now != h->reported) {
-            h->reported = now;
-            if (now) memcpy(h->serial, serial, sizeof serial);
-            memset(e, 0, sizeof *e);
-            e->event = now ? DEVICE_ARRIVAL : DEVICE_REMOVAL;
-            strcpy(e->model, "BMT-20");
-            strcpy(e->hardwareRev, "1.2.0.0");
-            strcpy(e->firmwareRev, "2.0.3.0");
-            memcpy(e->serialNumber, h->serial, sizeof h->serial);
-            rc = 0;
-            break;
-        }
-        if (timeout >= 0 && passed(&end)) break;
-        wait_step(h, &end, timeout);
-    }
-    pthread_mutex_unlock(&h->mu);
-    return rc;
+    return read_until(h, &h->dmCancel, take_dm_event, e, timeout);
 }
 
 int caltanor_cancelPendingReadDMEvent(CMIRIS *h) {
@@ -309,25 +313,16 @@ void caltanor_releasePreviewBuffer(CMIRIS *h, unsigned char *buffer) {
     pthread_mutex_unlock(&h->mu);
 }
 
+static int take_event(CMIRIS *h, void *e) {
+    if (!h->qCount) return 0;
+    *(CALTANOR_EVENT *)e = h->queue[h->qHead];
+    h->qHead = (h->qHead + 1) % QUEUE_MAX;
+    h->qCount--;
+    return 1;
+}
+
 int caltanor_readEvent(CMIRIS *h, CALTANOR_EVENT *e, int timeout) {
-    struct timespec end;
-    int rc = -1;
-    deadline_after(&end, timeout < 0 ? 0 : timeout);
-    pthread_mutex_lock(&h->mu);
-    for (;;) {
-        if (h->evCancel) { h->evCancel = 0; rc = -2; break; }
-        if (h->qCount) {
-            *e = h->queue[h->qHead];
-            h->qHead = (h->qHead + 1) % QUEUE_MAX;
-            h->qCount--;
-            rc = 0;
-            break;
-        }
-        if (timeout >= 0 && passed(&end)) break;
-        wait_step(h, &end, timeout);
-    }
-    pthread_mutex_unlock(&h->mu);
-    return rc;
+    return read_until(h, &h->evCancel, take_event, e, timeout);
 }
 
 int caltanor_cancelPendingReadEvent(CMIRIS *h) {
