@@ -96,15 +96,17 @@ namespace pelviVan
                 kill(pid, 15);
         }
 
-        /// <summary>Waits up to 30 s; then the service could not reach the status.</summary>
+        /// <summary>Waits as long as it takes for the service to reach the status.</summary>
         public void WaitForStatus(ServiceControllerStatus status)
         {
-            for (int i = 0; Status != status; i++)
-            {
-                if (i == 300)
-                    throw new InvalidOperationException(ServiceName + " did not become " + status);
-                Thread.Sleep(100);
-            }
+            WaitForStatus(status, TimeSpan.MaxValue);
+        }
+
+        public void WaitForStatus(ServiceControllerStatus status, TimeSpan timeout)
+        {
+            for (var waited = Stopwatch.StartNew(); Status != status; Thread.Sleep(100))
+                if (waited.Elapsed > timeout)
+                    throw new System.ServiceProcess.TimeoutException(ServiceName + " did not become " + status);
         }
 
         public void Refresh()

@@ -74,6 +74,19 @@ namespace Tests
         }
 
         [Fact]
+        public void CapturesWithoutAContainer()
+        {
+            Camera.Plug("SN-IRIS-2");
+            using (var iris = new CaltanorIris())
+            {
+                iris.OpenDevice(null);
+                iris.StartCapture(CaptureMode.AUTO, CaltanorIris.CALTANOR_BOTH_EYES);
+                Next(iris, DeviceEvent.CAPTURE_DONE);
+                iris.CloseDevice();
+            }
+        }
+
+        [Fact]
         public void ReadsTimeOutAndCancel()
         {
             Camera.Unplug();

@@ -51,23 +51,34 @@ namespace Tests
                 {
                     XElement connect = dm.Next("Connect");
                     Assert.NotNull(connect.Element("Connect").Element("APP"));
-                    dm.Send(new DeviceManagerEventResponse
-                    {
-                        requestId = Guid.Parse((string)connect.Attribute("requestId")),
-                        Return = new Return("Success", null),
-                        ConnectResponse = new ConnectResponse { dmVersion = "1.1.0.0", heartBeat = 1 }
-                    });
+                    Answer(dm, connect);
                     Wait.Until(() => tool.Text("lblDMStatus") == "Connected (4407)");
                     for (int i = 0; i < 6; i++)
                         dm.Next("Ping", 3);
+                    // The new connection forgets the unanswered pings and stays while pings are answered.
                     using (var again = new FragmentClient(Wait.Accept(listener)))
-                        again.Next("Connect");
+                    {
+                        Answer(again, again.Next("Connect"));
+                        for (int i = 0; i < 3; i++)
+                            Answer(again, again.Next("Ping", 3));
+                    }
                 }
             }
             finally
             {
                 listener.Stop();
             }
+        }
+
+        static void Answer(FragmentClient dm, XElement request)
+        {
+            dm.Send(new DeviceManagerEventResponse
+            {
+                requestId = Guid.Parse((string)request.Attribute("requestId")),
+                Return = new Return("Success", null),
+                ConnectResponse = request.Element("Connect") == null ? null :
+                    new ConnectResponse { dmVersion = "1.1.0.0", heartBeat = 1 }
+            });
         }
 
         [Fact]

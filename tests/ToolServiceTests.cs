@@ -2,7 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Xunit;
@@ -96,9 +99,7 @@ namespace Tests
                 DateTime saved = DateTime.Now.AddSeconds(-1);
                 tool.Click("btSave");
                 Assert.Equal("Settings are saved and VDM restarted", tool.Answer(DialogResult.OK));
-                var values = XDocument.Load(config).Descendants("setting")
-                    .ToDictionary(e => (string)e.Attribute("name"), e => (string)e.Element("value"));
-                Assert.Equal(new[] { "4402", "4405", "2" }, new[] { values["FirstPort"], values["LastPort"], values["LogLevel"] });
+                Assert.Equal(new[] { "4402", "4405", "2" }, SavedValues("FirstPort", "LastPort", "LogLevel"));
                 dm.Expect("VDM#", "<Connect");
                 string log = Wait.For(() => new DirectoryInfo(logDir).GetFiles("log-*.txt")
                     .Where(f => f.LastWriteTime >= saved).Select(f => File.ReadAllText(f.FullName))
@@ -107,6 +108,49 @@ namespace Tests
 
                 tool.Click("btRevertToDefaults");
                 Wait.Until(() => tool.Text("tbFirstPort") == "4401" && tool.Text("tbLastPort") == "4410");
+                tool.Click("btSave");
+                Assert.Equal("Settings are saved and VDM restarted", tool.Answer(DialogResult.OK));
+                Assert.Equal(new[] { "4401", "4410" }, SavedValues("FirstPort", "LastPort"));
+            }
+        }
+
+        static string[] SavedValues(params string[] names)
+        {
+            var values = XDocument.Load(config).Descendants("setting")
+                .ToDictionary(e => (string)e.Attribute("name"), e => (string)e.Element("value"));
+            return names.Select(n => values[n]).ToArray();
+        }
+
+        [Fact]
+        public void SaveFailsWhenTheFileLacksASetting()
+        {
+            XDocument doc = XDocument.Load(config);
+            doc.Descendants("setting").First(e => (string)e.Attribute("name") == "LogLevel").Remove();
+            doc.Save(config);
+            using (var tool = new Tool())
+            {
+                tool.Click("btSave");
+                Assert.Equal("Save failed", tool.Answer(DialogResult.OK));
+            }
+        }
+
+        [Fact]
+        public void StartGivesUpWhenTheServiceFailsToStart()
+        {
+            var devicePort = new TcpListener(IPAddress.Loopback, 4411);
+            devicePort.Start();
+            try
+            {
+                var tool = new Tool();
+                Wait.Until(() => tool.Text("btStartStopVDM") == "Start");
+                tool.Click("btStartStopVDM");
+                Assert.True(Task.Run(() => tool.Text("lblVDMStatus")).Wait(45000));
+                Assert.Equal("Stopped", tool.Text("lblVDMStatus"));
+                tool.Dispose();
+            }
+            finally
+            {
+                devicePort.Stop();
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using System.ComponentModel;
 using System.Diagnostics;
 
 namespace pelviVan
@@ -33,9 +34,19 @@ namespace pelviVan
             Process curr = Process.GetCurrentProcess();
             Process[] procs = Process.GetProcessesByName(curr.ProcessName);
             // The 2nd condition allows the VDM Management Tool to run if a different
-            // program has the same name.
-            return Array.Exists(procs, p => p.Id != curr.Id &&
-               p.MainModule.FileName == curr.MainModule.FileName );
+            // program has the same name; so does a process whose module can't be read.
+            return Array.Exists(procs, p =>
+            {
+                try
+                {
+                    return p.Id != curr.Id &&
+                       p.MainModule.FileName == curr.MainModule.FileName;
+                }
+                catch (Win32Exception)
+                {
+                    return false;
+                }
+            });
         }
     }
 }

@@ -1,6 +1,7 @@
 namespace pelviVan
 {
 	using System;
+	using System.Collections.Concurrent;
 	using System.Collections.Generic;
 	using System.ComponentModel;
 	using System.Configuration;
@@ -433,10 +434,12 @@ namespace pelviVan
                 SaveConfig(config, sectionCS);
                 RestartService(true);
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is NullReferenceException)
             {
+                // NullReferenceException: the file lacks the settings section or one of the keys.
                 MessageBox.Show(this, "Save failed", this.Text,
                     MessageBoxButtons.OK, MessageBoxIcon.Stop);
+                return;
             }
             MessageBox.Show(this, "Settings are saved and VDM restarted", this.Text);
 
@@ -478,12 +481,12 @@ namespace pelviVan
                 try
                 {
                     ScA.Start();
-                    ScA.WaitForStatus(ServiceControllerStatus.Running);
+                    ScA.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                     Console.WriteLine(DateTime.Now.ToString() + ": The {0} service status is now set to {1}.",
                         ScA.ServiceName, ScA.Status.ToString());
                     return true;
                 }
-                catch (InvalidOperationException)
+                catch (Exception ex) when (ex is InvalidOperationException || ex is System.ServiceProcess.TimeoutException)
                 {
                     Console.WriteLine(DateTime.Now.ToString() + ": Could not start the {0} service.",
                         ScA.ServiceName);
@@ -646,6 +649,7 @@ namespace pelviVan
         {
             tbFirstPort.Text = defaultFirstPort;
             tbLastPort.Text = defaultLastPort;
+            tbPortValidated(sender, e);
         }
         /// <summary>
         /// The range check runs first, so a value that check rejects never reaches the ordering
@@ -759,7 +763,8 @@ namespace pelviVan
         }
         /// <summary>
         /// Worker thread loop. Each pass shows the disconnected state, creates a fresh TcpClient,
-        /// connects, sends Connect and reads until the stream ends. The finally clause closes the
+        /// connects, forgets the requests sent on the last connection, sends Connect and reads until
+        /// the stream ends. The finally clause closes the
         /// client on every exit, including the continue on a null stream.
         /// </summary>
         public void RunConnectRead()
@@ -776,6 +781,7 @@ namespace pelviVan
                      using (stream = RunConnect())
                     {
                         if (stream == null) continue;
+                        pendingCommands.Clear();
                         SendConnect();
                         RunRead();
                     }
@@ -892,8 +898,8 @@ namespace pelviVan
             new XmlSerializer(typeof(DM_Commands.DeviceManagerEventResponse), "");
         private static readonly XmlSerializerNamespaces ns = 
             new XmlSerializerNamespaces(new[] { new XmlQualifiedName("", "") });
-        private Dictionary<Guid, DM_Commands.DeviceManagerEventRequest> pendingCommands = 
-            new Dictionary<Guid,DM_Commands.DeviceManagerEventRequest>();
+        private ConcurrentDictionary<Guid, DM_Commands.DeviceManagerEventRequest> pendingCommands = 
+            new ConcurrentDictionary<Guid,DM_Commands.DeviceManagerEventRequest>();
         private object streamWriteLock = new object();
 		/// <summary>
 		/// Registered before writing, so a response that arrives at once still finds its request.
@@ -902,7 +908,7 @@ namespace pelviVan
 		/// </summary>
 		private void SendEventRequest(DM_Commands.DeviceManagerEventRequest cmd)
 		{
-			pendingCommands.Add(cmd.requestId, cmd);
+			pendingCommands.TryAdd(cmd.requestId, cmd);
 			lock (streamWriteLock)
 			{
 				try
@@ -915,6 +921,7 @@ namespace pelviVan
 				}
 				catch (Exception)
 				{
+					pendingCommands.TryRemove(cmd.requestId, out _);
 				}
 			}
 		}
@@ -1002,7 +1009,7 @@ namespace pelviVan
             if (response.Return.value != "Success")
                 CloseClient();
 
-			pendingCommands.Remove(response.requestId);
+			pendingCommands.TryRemove(response.requestId, out _);
 
 			// Command Connect
 			if (sentCommand.Connect != null)
@@ -1109,9 +1116,10 @@ namespace pelviVan
 			}
 		}
 		/// <summary>
-		/// Ping entries stay in pendingCommands until their response arrives. More than 5
-		/// outstanding means the sixth unanswered ping, so the connection is closed and the worker
-		/// reconnects. A new ping is still sent.
+		/// Ping entries stay in pendingCommands until their response arrives or the worker connects
+		/// again, which drops the old connection's requests. More than 5 outstanding means the sixth
+		/// unanswered ping, so the connection is closed and the worker reconnects. A new ping is
+		/// still sent.
 		/// </summary>
 		private void timerPing_Tick(object sender, EventArgs e)
 		{

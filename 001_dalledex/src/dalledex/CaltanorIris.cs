@@ -42,6 +42,7 @@ namespace dalledex {
     public CaltanorIris() {
 
       this.InitializeComponent();
+      this.Initialize();
 
     }
 
@@ -95,8 +96,6 @@ namespace dalledex {
     /// </remarks>
     private void Initialize() {
 
-      // Only the container constructor calls this, so an instance built with the parameterless
-      // constructor has no native handle until something else sets it.
       this.hCaltanor = cmiirislib.caltanor_createCMIris(caltanor_model.CALTANOR_BMT_MODEL);
 
     }
@@ -226,7 +225,7 @@ namespace dalledex {
         try
         {            
             // This dereferences buffers, so OpenDevice must have succeeded first; otherwise a
-            // NullReferenceException escapes, because only COMException is caught.
+            // NullReferenceException escapes. A COMException is logged and passed on.
             cmiirislib.caltanor_startCapture(this.hCaltanor, (int)this.buffers.ByteLength, this.buffers);
         }
       
@@ -234,6 +233,7 @@ namespace dalledex {
         {
             Logger.WriteEntry("{0}: COMException in CaltanorIris.StartCapture:\n{1} (ErrorCode={2})\n{3}",
                 DateTime.Now, e.Message, e.ErrorCode, e.StackTrace);
+            throw;
         }
       }
     }
@@ -253,6 +253,7 @@ namespace dalledex {
         {
             Logger.WriteEntry("{0}: COMException in CaltanorIris.StopCapture:\n{1} (ErrorCode={2})\n{3}",
                  DateTime.Now, e.Message, e.ErrorCode, e.StackTrace);
+            throw;
         }
       }
 
@@ -272,6 +273,7 @@ namespace dalledex {
         catch (System.Runtime.InteropServices.COMException e) {
             Logger.WriteEntry("{0}: COMException in CaltanorIris.ForceCapture:\n{1} (ErrorCode={2})\n{3}",
                 DateTime.Now, e.Message, e.ErrorCode, e.StackTrace);
+            throw;
         }
       }
 
@@ -402,7 +404,7 @@ namespace dalledex {
       // FreeCoTaskMem and with nothing else.
       this.handle = Marshal.AllocCoTaskMem(sizebuffer);
       Logger.WriteEntry("\n{0}: CaptureBuffers.ctor: size=0x{1,-8:x}({1}), handle=0x{2,-8:x}\n",
-        DateTime.Now, sizebuffer, (int)this.handle);
+        DateTime.Now, sizebuffer, (long)this.handle);
       // Initialize sets ByteLength, which StartCapture passes to the native side as the buffer
       // length.
       this.Initialize((ulong)sizebuffer);

@@ -136,7 +136,7 @@ namespace dalledex
                     return Answer(request, null);
                 }
             }
-            catch (ArgumentException ex)
+            catch (Exception ex) when (ex is ArgumentException || ex is COMException)
             {
                 return Answer(request, ex.Message);
             }
