@@ -96,7 +96,7 @@ namespace dalledex {
     /// </remarks>
     private void Initialize() {
 
-      this.hCaltanor = cmiirislib.caltanor_createCMIris(caltanor_model.CALTANOR_BMT_MODEL);
+      this.hCaltanor = cmirislib.caltanor_createCMIris(caltanor_model.CALTANOR_BMT_MODEL);
 
     }
 
@@ -127,7 +127,7 @@ namespace dalledex {
       try {
         // The return code decides the outcome: 0 fills the event, -1 is a timeout, -2 and -3 are
         // cancellation, and any other value becomes a Win32Exception carrying that code.
-        rc = cmiirislib.caltanor_readDMEvent(this.hCaltanor, deviceEvent, timeout);
+        rc = cmirislib.caltanor_readDMEvent(this.hCaltanor, deviceEvent, timeout);
         switch (rc) {
         case 0:
           return deviceEvent;
@@ -151,7 +151,7 @@ namespace dalledex {
     /// </summary>
     public void CancelPendingReadDMEvent() {
 
-      cmiirislib.caltanor_cancelPendingReadDMEvent(this.hCaltanor);
+      cmirislib.caltanor_cancelPendingReadDMEvent(this.hCaltanor);
 
     }
 
@@ -160,7 +160,7 @@ namespace dalledex {
     /// </summary>
     public void CancelPendingReadEvent() {
 
-      cmiirislib.caltanor_cancelPendingReadEvent(this.hCaltanor);
+      cmirislib.caltanor_cancelPendingReadEvent(this.hCaltanor);
       
     }
 
@@ -178,7 +178,7 @@ namespace dalledex {
 
       // The buffers are allocated only after the device opens, and only once; reopening without
       // closing keeps the existing block.
-      cmiirislib.caltanor_openDevice(this.hCaltanor, info);
+      cmirislib.caltanor_openDevice(this.hCaltanor, info);
       if (this.buffers == null) {
         this.buffers = new CaptureBuffers(this.hCaltanor);
       }
@@ -196,9 +196,9 @@ namespace dalledex {
       Logger.WriteEntry("{0}: CaltanorIris.CloseDevice", currentdate);
       try {
         currentdate = DateTime.Now;
-        Logger.WriteEntry("{0}: cmiirislib.caltanor_closeDevice() in CaltanorIris.CloseDevice", currentdate);
+        Logger.WriteEntry("{0}: cmirislib.caltanor_closeDevice() in CaltanorIris.CloseDevice", currentdate);
 
-        cmiirislib.caltanor_closeDevice(this.hCaltanor);
+        cmirislib.caltanor_closeDevice(this.hCaltanor);
       }
       catch (ObjectDisposedException) {
       }
@@ -220,13 +220,13 @@ namespace dalledex {
       // The capture lock serialises start, stop and force, so a stop cannot interleave between the
       // mode setup and the start.
       lock (this.CaptureLock) {
-        cmiirislib.caltanor_setBMTMode(this.hCaltanor, mode);
-        cmiirislib.caltanor_setWhichEye(this.hCaltanor, whichEye);
+        cmirislib.caltanor_setBMTMode(this.hCaltanor, mode);
+        cmirislib.caltanor_setWhichEye(this.hCaltanor, whichEye);
         try
         {            
             // This dereferences buffers, so OpenDevice must have succeeded first; otherwise a
             // NullReferenceException escapes. A COMException is logged and passed on.
-            cmiirislib.caltanor_startCapture(this.hCaltanor, (int)this.buffers.ByteLength, this.buffers);
+            cmirislib.caltanor_startCapture(this.hCaltanor, (int)this.buffers.ByteLength, this.buffers);
         }
       
         catch (System.Runtime.InteropServices.COMException e)
@@ -247,7 +247,7 @@ namespace dalledex {
 
       lock (this.CaptureLock) {
         try {
-          cmiirislib.caltanor_stopCapture(this.hCaltanor);
+          cmirislib.caltanor_stopCapture(this.hCaltanor);
         }
         catch (System.Runtime.InteropServices.COMException e)	
         {
@@ -268,7 +268,7 @@ namespace dalledex {
 
       lock(this.CaptureLock) {
         try {
-          cmiirislib.caltanor_forceCapture(this.hCaltanor);
+          cmirislib.caltanor_forceCapture(this.hCaltanor);
         }
         catch (System.Runtime.InteropServices.COMException e) {
             Logger.WriteEntry("{0}: COMException in CaltanorIris.ForceCapture:\n{1} (ErrorCode={2})\n{3}",
@@ -284,7 +284,7 @@ namespace dalledex {
     /// </summary>
     public void ClearEventQueue() {
 
-      cmiirislib.caltanor_clearEventQueue(this.hCaltanor);
+      cmirislib.caltanor_clearEventQueue(this.hCaltanor);
 
     }
 
@@ -316,7 +316,7 @@ namespace dalledex {
       try {
         // This follows the same return-code contract as ReadDMEvent: 0 is an event, -1 is a
         // timeout, and -2 or -3 is cancellation.
-        rc = cmiirislib.caltanor_readEvent(this.hCaltanor, evt, timeout);
+        rc = cmirislib.caltanor_readEvent(this.hCaltanor, evt, timeout);
         switch (rc) {
         case 0:
           return evt;
@@ -343,7 +343,7 @@ namespace dalledex {
     public void ReleasePreviewBuffer(System.IntPtr buffer) {
       try
       {
-          cmiirislib.caltanor_releasePreviewBuffer(this.hCaltanor, (System.IntPtr)buffer);
+          cmirislib.caltanor_releasePreviewBuffer(this.hCaltanor, (System.IntPtr)buffer);
       }
       catch (System.Runtime.InteropServices.COMException e)
       {
@@ -398,7 +398,7 @@ namespace dalledex {
     public CaptureBuffers(CALTANOR_HANDLE hCaltanor) : base(true) {
 
       // The native library reports the size; the third argument 2 is passed as it stands.
-      int sizebuffer = cmiirislib.caltanor_getBufferSize(hCaltanor,
+      int sizebuffer = cmirislib.caltanor_getBufferSize(hCaltanor,
         caltanor_buffer_type.CALTANOR_CAPTURE_BUFFERS, 2);
       // The memory comes from the COM task allocator, so ReleaseHandle must free it with
       // FreeCoTaskMem and with nothing else.

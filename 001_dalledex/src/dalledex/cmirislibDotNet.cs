@@ -83,7 +83,7 @@ namespace dalledex
         public const int Failure = 2;
     };
 
-    internal static class cmiirislib
+    internal static class cmirislib
     {
         const string lib = "cmirisLib";
 

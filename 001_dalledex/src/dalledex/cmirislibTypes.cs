@@ -13,7 +13,7 @@ namespace dalledex
 
         protected override bool ReleaseHandle()
         {
-            cmiirislib.caltanor_destroyCMIris(this.handle);
+            cmirislib.caltanor_destroyCMIris(this.handle);
             return true;
         }
     }
