@@ -129,12 +129,12 @@ namespace dalledex {
         // cancellation, and any other value becomes a Win32Exception carrying that code.
         rc = cmirislib.caltanor_readDMEvent(this.hCaltanor, deviceEvent, timeout);
         switch (rc) {
-        case 0:
+        case CaltanorError.SUCCESS:
           return deviceEvent;
-        case -1:
+        case CaltanorError.WAIT_TIMEOUT:
           return null;
-        case -2:
-        case -3:
+        case CaltanorError.READ_EVENT_CANCELLED:
+        case CaltanorError.INVALID_HANDLE:
           throw new OperationCanceledException();
         default:
           throw new Win32Exception(rc);
@@ -318,12 +318,12 @@ namespace dalledex {
         // timeout, and -2 or -3 is cancellation.
         rc = cmirislib.caltanor_readEvent(this.hCaltanor, evt, timeout);
         switch (rc) {
-        case 0:
+        case CaltanorError.SUCCESS:
           return evt;
-        case -1:
+        case CaltanorError.WAIT_TIMEOUT:
           return null;
-        case -2:
-        case -3:
+        case CaltanorError.READ_EVENT_CANCELLED:
+        case CaltanorError.INVALID_HANDLE:
           throw new OperationCanceledException();
         default:
           throw new Win32Exception(rc);
