@@ -63,8 +63,7 @@ namespace dalledex {
     /// </summary>
     protected override void Dispose(bool disposing) {
 
-      var currdate = DateTime.Now;
-      Logger.WriteEntry("{0}: CaltanorIris.Dispose", currdate);
+      Logger.WriteEntry("{0}: CaltanorIris.Dispose", DateTime.Now);
       // Buffers and the native handle are released only when disposing explicitly, and only if the
       // container exists; the finalizer path leaves them to their own SafeHandle finalizers.
       if( disposing && (this.components != null) ) {
@@ -72,8 +71,7 @@ namespace dalledex {
         this.components.Dispose();   
         
         if (this.buffers != null) {
-          currdate = DateTime.Now;
-          Logger.WriteEntry("{0}: buffers.Dispose() in CaltanorIris.Dispose", currdate);
+          Logger.WriteEntry("{0}: buffers.Dispose() in CaltanorIris.Dispose", DateTime.Now);
           this.buffers.Dispose();
           this.buffers = null;
         }
@@ -192,11 +190,9 @@ namespace dalledex {
     /// <exception cref="InvalidOperationException">You must call <see cref="OpenDevice"/> first.</exception>
     public void CloseDevice() {
 
-      var currentdate = DateTime.Now;
-      Logger.WriteEntry("{0}: CaltanorIris.CloseDevice", currentdate);
+      Logger.WriteEntry("{0}: CaltanorIris.CloseDevice", DateTime.Now);
       try {
-        currentdate = DateTime.Now;
-        Logger.WriteEntry("{0}: cmirislib.caltanor_closeDevice() in CaltanorIris.CloseDevice", currentdate);
+        Logger.WriteEntry("{0}: cmirislib.caltanor_closeDevice() in CaltanorIris.CloseDevice", DateTime.Now);
 
         cmirislib.caltanor_closeDevice(this.hCaltanor);
       }
@@ -343,7 +339,7 @@ namespace dalledex {
     public void ReleasePreviewBuffer(System.IntPtr buffer) {
       try
       {
-          cmirislib.caltanor_releasePreviewBuffer(this.hCaltanor, (System.IntPtr)buffer);
+          cmirislib.caltanor_releasePreviewBuffer(this.hCaltanor, buffer);
       }
       catch (System.Runtime.InteropServices.COMException e)
       {
