@@ -769,12 +769,9 @@ namespace pelviVan
         /// </summary>
         public void RunConnectRead()
         {
-            DeviceChange diss = null;
             while (IsRunning != 0)
             {
-                if (diss == null)
-                    diss = () => DmDisconnected();
-                Invoke(diss);
+                Invoke(new DeviceChange(DmDisconnected));
                 Interlocked.Exchange(ref client,new TcpClient());
                 try
                 {
@@ -858,7 +855,6 @@ namespace pelviVan
         /// </summary>
         public Stream RunConnect()
         {
-            DeviceChange connected = null;
             foreach (int port in Ports)
             {
                 if (IsRunning == 0)
@@ -866,9 +862,7 @@ namespace pelviVan
                 try
                 {
                     client.Connect("localhost", port);
-                    if (connected == null)
-                        connected = () => DmConnected(port);
-                    Invoke(connected);
+                    Invoke(new DeviceChange(() => DmConnected(port)));
                     return client.GetStream();
                 }
                 catch (SocketException ex)
@@ -957,16 +951,13 @@ namespace pelviVan
                 settings.IgnoreWhitespace = true;
    	            using (XmlReader reader = XmlReader.Create(stream, settings))
 	            {
-		            DeviceChange badDMconn = null;
 		            while (IsRunning != 0 && reader.Read())
 		            {
 			            using (var subreader = reader.ReadSubtree())
 			            {
 				            if (reader.Name != "DeviceManagerEventResponse" && reader.Name != "DeviceManagerEventRequest")
 				            {
-					            if (badDMconn == null)
-						            badDMconn = () => UnsupportedDmConnected();
-					            Invoke(badDMconn);
+					            Invoke(new DeviceChange(UnsupportedDmConnected));
 				            }
 				            else if (reader.Name == "DeviceManagerEventRequest")
 				            {
@@ -989,10 +980,7 @@ namespace pelviVan
 	        }
 	        finally
 	        {
-	            DeviceChange ds = null;
-	            if (ds == null)
-		            ds = () => timerPing.Enabled = false;
-			    Invoke(ds);
+	            Invoke(new DeviceChange(() => timerPing.Enabled = false));
 	        }
         }
 		/// <summary>
@@ -1002,7 +990,6 @@ namespace pelviVan
 		private void ProcessResponse(DM_Commands.DeviceManagerEventResponse response)
 		{
 			DM_Commands.DeviceManagerEventRequest sentCommand;
-            DeviceChange dsConnect = null;
 			if (!pendingCommands.ContainsKey(response.requestId))
 				return;
 			sentCommand = pendingCommands[response.requestId];
@@ -1014,9 +1001,7 @@ namespace pelviVan
 			// Command Connect
 			if (sentCommand.Connect != null)
 			{
-                if (dsConnect == null)
-                    dsConnect = () => ProcessConnectCompleted(response.ConnectResponse);
-				Invoke(dsConnect);
+                Invoke(new DeviceChange(() => ProcessConnectCompleted(response.ConnectResponse)));
 				return;
 			}
 
@@ -1071,23 +1056,16 @@ namespace pelviVan
         /// </summary>
         private void ProcessRequest(DM_Commands.DeviceManagerEventRequest request)
 		{
-			DeviceChange da = null;
-			DeviceChange dr = null;
-
 			if (request.Arrival != null)
 			{
                 if (request.Arrival.vdmName == "TelsaRo CALTANORTech Iris")
                 {
-                    if (da == null)
-                        da = () => lbDevices.Items.Add(new Device(request.Arrival));
-                    Invoke(da);
+                    Invoke(new DeviceChange(() => lbDevices.Items.Add(new Device(request.Arrival))));
                 }
 			}
 			else if (request.Removal != null)
 			{
-			    if (dr == null)
-			        dr = () => lbDevices.Items.Remove(request.Removal.deviceURI);
-				Invoke(dr);
+			    Invoke(new DeviceChange(() => lbDevices.Items.Remove(request.Removal.deviceURI)));
 			}   
 			Invoke(new DeviceChange(()=>
             {
