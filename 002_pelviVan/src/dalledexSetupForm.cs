@@ -469,27 +469,27 @@ namespace pelviVan
             if (!ServiceExist(ServiceName))
                 return false;
 
-            using (ServiceController ScA = new ServiceController(ServiceName))
+            using (ServiceController controller = new ServiceController(ServiceName))
             {
                 Console.WriteLine(DateTime.Now.ToString() + ": The {0} service status is currently set to {1}",
-                    ScA.ServiceName, ScA.Status.ToString());
+                    controller.ServiceName, controller.Status.ToString());
 
-                if (ScA.Status == ServiceControllerStatus.Running ||
-                    ScA.Status == ServiceControllerStatus.StartPending)
+                if (controller.Status == ServiceControllerStatus.Running ||
+                    controller.Status == ServiceControllerStatus.StartPending)
                     return false;
-                Console.WriteLine(DateTime.Now.ToString() + ": Starting the {0} service...", ScA.ServiceName);
+                Console.WriteLine(DateTime.Now.ToString() + ": Starting the {0} service...", controller.ServiceName);
                 try
                 {
-                    ScA.Start();
-                    ScA.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+                    controller.Start();
+                    controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                     Console.WriteLine(DateTime.Now.ToString() + ": The {0} service status is now set to {1}.",
-                        ScA.ServiceName, ScA.Status.ToString());
+                        controller.ServiceName, controller.Status.ToString());
                     return true;
                 }
                 catch (Exception ex) when (ex is InvalidOperationException || ex is System.ServiceProcess.TimeoutException)
                 {
                     Console.WriteLine(DateTime.Now.ToString() + ": Could not start the {0} service.",
-                        ScA.ServiceName);
+                        controller.ServiceName);
                     return false;
                 }
             }
@@ -503,28 +503,28 @@ namespace pelviVan
             if (!ServiceExist(ServiceName))
                 return false;
 
-            using (ServiceController ScA = new ServiceController(ServiceName))
+            using (ServiceController controller = new ServiceController(ServiceName))
             {
                 Console.WriteLine(DateTime.Now.ToString() + ": The {0} service status is currently set to {1}",
-                    ScA.ServiceName, ScA.Status.ToString());
+                    controller.ServiceName, controller.Status.ToString());
 
-                if (ScA.Status == ServiceControllerStatus.Stopped ||
-                    ScA.Status == ServiceControllerStatus.StopPending)
+                if (controller.Status == ServiceControllerStatus.Stopped ||
+                    controller.Status == ServiceControllerStatus.StopPending)
                     return false;
-                Console.WriteLine(DateTime.Now.ToString() + ": Stopping the {0} service...", ScA.ServiceName);
+                Console.WriteLine(DateTime.Now.ToString() + ": Stopping the {0} service...", controller.ServiceName);
                 try
                 {
-                    ScA.Stop();
-                    ScA.WaitForStatus(ServiceControllerStatus.Stopped);
-                    ScA.Refresh();
+                    controller.Stop();
+                    controller.WaitForStatus(ServiceControllerStatus.Stopped);
+                    controller.Refresh();
                     Console.WriteLine(DateTime.Now.ToString() + ": The {0} service status is now set to {1}.",
-                        ScA.ServiceName, ScA.Status.ToString());
+                        controller.ServiceName, controller.Status.ToString());
                     return true;
                 }
                 catch (InvalidOperationException)
                 {
                     Console.WriteLine(DateTime.Now.ToString() + ": Could not stop the {0} service.",
-                        ScA.ServiceName);
+                        controller.ServiceName);
                     return false;
                 }
             }
@@ -585,9 +585,9 @@ namespace pelviVan
         {
             if (ServiceExist(serviceName))
             {
-                using (ServiceController ScA = new ServiceController(serviceName))
+                using (ServiceController controller = new ServiceController(serviceName))
                 {
-                    ServiceControllerStatus status = ScA.Status;
+                    ServiceControllerStatus status = controller.Status;
                     string statusString = status.ToString();
                     lblVDMStatus.Text = statusString;
                     errorProvider.SetError(lblVDMStatus,
@@ -741,10 +741,10 @@ namespace pelviVan
 		#endregion
 
         public delegate void DeviceChange();
-		private delegate String SV();
+		private delegate String TextGetter();
         private string GetText(TextBox tb)
         {
-            return Invoke(new SV(() => tb.Text)) as string;
+            return Invoke(new TextGetter(() => tb.Text)) as string;
         }        
         /// <summary>
         /// Endless cycle over firstPort..lastPort inclusive. With the defaults it yields 4401,
